@@ -17,14 +17,7 @@ namespace Jotunn.Utils
     [System.AttributeUsage(System.AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : System.Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }
 

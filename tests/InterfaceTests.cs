@@ -190,8 +190,10 @@ namespace TidyInventory.Tests
             world.Run("frame 1");
             Assert.Equal("0,0:Resin5 1,0:Wood5", World.Cells(chest));
             Assert.Equal("0,0:Stone5 5,0:Wood5", World.Cells(bag));
+            chest.GetAllItems()[0].m_gridPos = new Vector2i(3, 3);
             world.Run("close", "open");
             Assert.Equal("0,0:Stone5 1,0:Wood5", World.Cells(bag));
+            Assert.Equal("0,0:Resin5 1,0:Wood5", World.Cells(chest));
         }
     }
 }
