@@ -73,8 +73,7 @@ namespace Example
                     case "rightclick": RightClick(words); break;
                     case "pad": Pad(words); break;
                     case "cursor":
-                        ItemAt(words);
-                        Gui.m_playerGrid.SetSelection(new Vector2i(Number(words, 1, "x"), Number(words, 2, "y")));
+                        Gui.m_playerGrid.SetSelection(Slot(words));
                         Gui.ActiveGroup = 1;
                         ZInput.GamepadActive = true;
                         break;
@@ -114,14 +113,20 @@ namespace Example
         private static IEnumerable<KeyCode> Keys(string[] words, int from)
             => words.Skip(from).Select(k => Enum.TryParse(k, true, out KeyCode key) && key != KeyCode.None ? key : throw new BadInput("no key named " + k)).ToList();
 
-        // The backpack item at the command's X Y, which must lie on the grid.
-        private ItemDrop.ItemData ItemAt(string[] words)
+        // The backpack slot at the command's X Y, which must lie on the grid.
+        private Vector2i Slot(string[] words)
         {
             Inventory backpack = Player.GetInventory();
             int x = Number(words, 1, "x"), y = Number(words, 2, "y");
             if (x >= backpack.GetWidth() || y >= backpack.GetHeight())
                 throw new BadInput($"{x} {y} is off the backpack, which is {backpack.GetWidth()} by {backpack.GetHeight()}");
-            return backpack.GetItemAt(x, y);
+            return new Vector2i(x, y);
+        }
+
+        private ItemDrop.ItemData ItemAt(string[] words)
+        {
+            Vector2i slot = Slot(words);
+            return Player.GetInventory().GetItemAt(slot.x, slot.y);
         }
 
         private void Add(string[] words)
@@ -164,8 +169,7 @@ namespace Example
 
         private void RightClick(string[] words)
         {
-            ItemAt(words);
-            Vector2i pos = new Vector2i(Number(words, 1, "x"), Number(words, 2, "y"));
+            Vector2i pos = Slot(words);
             InventoryElement element = Gui.m_playerGrid.GetComponentsInChildren<InventoryElement>(true)
                 .FirstOrDefault(e => e.Position.x == pos.x && e.Position.y == pos.y);
             if (element == null || !InventoryGui.IsVisible()) throw new BadInput("the inventory is not open");
