@@ -34,7 +34,7 @@ namespace TidyInventory
         internal static BepInEx.Logging.ManualLogSource Log;
 
         /// <summary>
-        /// The seven entries from here to SortFill are bound through Rule, so a server running the
+        /// The eight entries from here to SortFill are bound through Rule, so a server running the
         /// mod can override them.
         /// </summary>
         internal static ConfigEntry<bool> EnableSort;
