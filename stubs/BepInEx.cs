@@ -44,7 +44,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata;
         public BaseUnityPlugin Instance;
     }
 
@@ -77,7 +76,7 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                 if (metadata == null) continue;
-                PluginInfo info = new PluginInfo { Metadata = metadata };
+                PluginInfo info = new PluginInfo();
                 PluginInfos[metadata.GUID] = info;
                 info.Instance = (BaseUnityPlugin)new GameObject(metadata.GUID).AddComponent(type);
                 loaded.Add(info.Instance);
@@ -153,13 +152,6 @@ namespace BepInEx.Configuration
             => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         internal ConfigFile file;
@@ -207,7 +199,7 @@ namespace BepInEx.Configuration
                 T clamped = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
-                file?.Changed(this);
+                file?.Changed();
             }
         }
 
@@ -228,7 +220,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        public event EventHandler SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -267,10 +259,10 @@ namespace BepInEx.Configuration
             return values;
         }
 
-        internal void Changed(ConfigEntryBase entry)
+        internal void Changed()
         {
             Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private void Save()

@@ -291,20 +291,11 @@ namespace UnityEngine
     {
         private Color32[] pixels;
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            pixels = new Color32[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => pixels = new Color32[width * height];
 
-        public int width { get; }
-        public int height { get; }
         public FilterMode filterMode { get; set; }
 
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
         public void Apply() { }
     }
