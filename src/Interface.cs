@@ -85,14 +85,14 @@ namespace TidyInventory
         /// <summary>A button the mod put next to the inventory.</summary>
         private sealed class AddedButton
         {
-            /// <summary>
-            /// Home is filled in only for the backpack button; the chest buttons are placed from
-            /// corner and columnTop instead.
-            /// </summary>
             internal RectTransform Rect;
             internal TMP_Text Label;
             internal Image Icon;
             internal UITooltip Tooltip;
+            /// <summary>
+            /// Home is filled in only for the backpack button; the chest buttons are placed from
+            /// corner and columnTop instead.
+            /// </summary>
             internal Vector3 Home;
             /// <summary>
             /// The cloned label's colour, reused to tint the icon so it matches the text look of
@@ -172,8 +172,8 @@ namespace TidyInventory
             Square(quickStack, IconSize, QuickStackIcon());
             Square(sortChest, IconSize, SortIcon());
 
-            /// <summary>The game's Stack All button stays hidden until the mod's buttons are
-            /// torn down.</summary>
+            // The game's Stack All button stays hidden until the mod's buttons are
+            // torn down.
             if (gui.m_stackAllButton != null)
             {
                 placeStacks = gui.m_stackAllButton.transform;
@@ -249,7 +249,7 @@ namespace TidyInventory
             GameObject go = UnityEngine.Object.Instantiate(template.gameObject, parent);
             go.name = name;
 
-            /// <summary>The copy drops the gamepad hint it inherited.</summary>
+            // The copy drops the gamepad hint it inherited.
             GameObject hint = null;
             UIGamePad hintHost = go.GetComponent<UIGamePad>();
             if (hintHost != null)
@@ -275,7 +275,7 @@ namespace TidyInventory
             UITooltip tip = go.GetComponent<UITooltip>();
             if (tip != null)
             {
-                /// <summary>Cleared here; the text is set when the button is placed.</summary>
+                // Cleared here; the text is set when the button is placed.
                 tip.m_text = "";
                 tip.m_topic = "";
             }
@@ -288,7 +288,7 @@ namespace TidyInventory
 
             if (label != null)
             {
-                /// <summary>Long labels shrink to fit.</summary>
+                // Long labels shrink to fit.
                 label.richText = true;
                 label.enableAutoSizing = true;
                 // The current size becomes the upper bound, so auto-sizing only shrinks the text,
@@ -321,7 +321,7 @@ namespace TidyInventory
             if (placeStacks != null) placeStacks.localScale = Vector3.one;
             placeStacks = null;
 
-            /// <summary>Removes the lock marks from the slots.</summary>
+            // Removes the lock marks from the slots.
             if (InventoryGui.instance != null && InventoryGui.instance.m_playerGrid != null)
             {
                 // Marks are found by name among all slots, inactive ones too, because MarkPatch
@@ -346,17 +346,17 @@ namespace TidyInventory
             button.Rect.localPosition = home + (Vector3)offset;
             button.Rect.localScale = Vector3.one * Plugin.ButtonScale.Value;
 
-            /// <summary>A custom label replaces the icon and is turned into text below.</summary>
+            // A custom label replaces the icon and is turned into text below.
             bool icon = button.Icon != null && string.IsNullOrEmpty(custom);
             // A button without an icon, such as Store All, always shows its text.
             if (button.Icon != null) button.Icon.gameObject.SetActive(icon);
 
-            /// <summary>The tooltip names the button while only its icon shows.</summary>
+            // The tooltip names the button while only its icon shows.
             if (button.Tooltip != null) button.Tooltip.m_text = icon ? name : "";
 
             if (button.Label == null) return;
 
-            /// <summary>Keeps the game's localization from putting back an old text.</summary>
+            // Keeps the game's localization from putting back an old text.
             if (Localization.instance != null) Localization.instance.RemoveTextFromCache(button.Label);
 
             // Icon buttons get an empty label; the others show the custom label when set, else the
@@ -393,7 +393,7 @@ namespace TidyInventory
         /// </summary>
         private static void RefreshButtons()
         {
-            /// <summary>Labels follow the settings; visibility follows the live rules too.</summary>
+            // Labels follow the settings; visibility follows the live rules too.
             string state = Plugin.SettingsVersion.ToString();
             if (--labelCountdown > 0 && state == shownState) return;
             labelCountdown = 30;
@@ -416,7 +416,7 @@ namespace TidyInventory
             Place(storeAll, Plugin.EnableStoreAll.Value && Plugin.ShowStoreAll.Value,
                 corner, Plugin.StoreAllOffset.Value, StoreAllText + Hint(Plugin.PadStoreAll.Value), Plugin.StoreAllLabel.Value);
 
-            /// <summary>Each shown button takes the next place in the column.</summary>
+            // Each shown button takes the next place in the column.
             int shown = 0;
             // A hidden button still gets a position but does not use up a slot. Example: with
             // Quick Stack hidden and Sort shown, Quick Stack is given slot 0 without advancing, so
@@ -586,7 +586,7 @@ namespace TidyInventory
             // The backpack sort works with or without an open container.
             if (Plugin.SortBackpackKey.Value.IsDown()) Actions.SortBackpack();
 
-            /// <summary>The rest need an open container.</summary>
+            // The rest need an open container.
             if (!gui.IsContainerOpen()) return;
 
             if (Plugin.SortChestKey.Value.IsDown()) Actions.SortChest();
@@ -615,7 +615,7 @@ namespace TidyInventory
             }
             else if (PadDown(Plugin.PadFavorite.Value) && Plugin.EnableFavorites.Value)
             {
-                /// <summary>Locks the backpack slot under the gamepad cursor.</summary>
+                // Locks the backpack slot under the gamepad cursor.
                 InventoryGrid grid = gui.m_playerGrid;
                 // The cursor cell is used only while the player grid's UI group is the active one.
                 if (grid == null || grid.m_uiGroup == null || !grid.m_uiGroup.IsActive) return;
@@ -805,7 +805,7 @@ namespace TidyInventory
             private static void Postfix(InventoryGrid __instance, Player player,
                 List<InventoryElement> ___m_elements, Inventory ___m_inventory)
             {
-                /// <summary>Only the player's own grid.</summary>
+                // Only the player's own grid.
                 if (player == null || ___m_inventory == null || InventoryGui.instance == null ||
                     __instance != InventoryGui.instance.m_playerGrid) return;
 
