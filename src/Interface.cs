@@ -445,10 +445,10 @@ namespace TidyInventory
         {
             Texture2D texture = new Texture2D(64, 64, TextureFormat.RGBA32, false);
             Color32[] pixels = new Color32[64 * 64];
-            for (int x = 0; x < 64; x++)
+            for (int y = 0; y < 64; y++)
             {
-                for (int y = 0; y < 64; y++)
-                    pixels[x * 64 + y] = filled(y, x) ? new Color32(255, 255, 255, 255) : new Color32(255, 255, 255, 0);
+                for (int x = 0; x < 64; x++)
+                    pixels[y * 64 + x] = filled(x, y) ? new Color32(255, 255, 255, 255) : new Color32(255, 255, 255, 0);
             }
             texture.SetPixels32(pixels);
             texture.filterMode = FilterMode.Bilinear;
@@ -778,14 +778,12 @@ namespace TidyInventory
             const int size = 32, border = 3;
             Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false);
             Color32[] pixels = new Color32[size * size];
-            for (int x = 0; x < size; x++)
+            for (int y = 0; y < size; y++)
             {
-                for (int y = 0; y < size; y++)
+                for (int x = 0; x < size; x++)
                 {
-                    bool filled = y < border || x < border || y >= size - border || x >= size - border;
-                    // The square is symmetric, so the order of x and y in the index makes no
-                    // difference here.
-                    pixels[x * size + y] = filled ? new Color32(255, 255, 255, 255) : new Color32(255, 255, 255, 0);
+                    bool filled = x < border || y < border || x >= size - border || y >= size - border;
+                    pixels[y * size + x] = filled ? new Color32(255, 255, 255, 255) : new Color32(255, 255, 255, 0);
                 }
             }
             texture.SetPixels32(pixels);
