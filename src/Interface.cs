@@ -364,7 +364,7 @@ namespace TidyInventory
             button.Label.text = icon ? "" : (string.IsNullOrEmpty(custom) ? name : custom);
         }
 
-        /// <summary>The gap between Take All and the buttons.</summary>
+        /// <summary>The gap between Take All and the buttons, and between the buttons.</summary>
         private const float ColumnGap = 6f;
 
         /// <summary>Further room to the right of Take All.</summary>
@@ -425,7 +425,7 @@ namespace TidyInventory
             Vector3 NextSlot(bool visible)
             {
                 int slot = visible ? shown++ : shown;
-                return columnTop - new Vector3(0, slot * (IconSize + 6f));
+                return columnTop - new Vector3(0, slot * (IconSize + ColumnGap));
             }
 
             // Quick Stack does not depend on EnableSort; both Sort buttons need it.
