@@ -96,7 +96,7 @@ namespace TidyInventory
         }
 
         // Slots the player has locked.
-        private static System.Collections.Generic.ICollection<int> FavoriteSlots()
+        private static ICollection<int> FavoriteSlots()
         {
             // With the rule off, a fresh empty set is returned, so slots that are already locked
             // count as free everywhere this method is used.
